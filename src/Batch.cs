@@ -40,10 +40,10 @@ namespace dradaria.agent.module.glfm
 
             try
             {
-                Hashtable h = taskParmeter.getTaskParameter();
-                if (h.Contains(Keys.TASK_ID))
+                Hashtable parameters = taskParmeter.getTaskParameter();
+                if (parameters.Contains(Keys.TASK_ID))
                 {
-                   taskId = h[Keys.TASK_ID].ToString();
+                   taskId = parameters[Keys.TASK_ID].ToString();
                 }
                 else
                 {
@@ -58,12 +58,12 @@ namespace dradaria.agent.module.glfm
 
                 // Runs only after TASK_ID is known to be present, because ValidateInput reads it
                 // without checking for a missing key.
-                ValidateInput(h);
+                ValidateInput(parameters);
 
                 // A new helper per call, so regex counts and line buffers never carry over between
                 // tasks.
                 FileHelper fileHelper = new FileHelper(isBatch);
-                res = fileHelper.processFile(taskId, h);                
+                res = fileHelper.processFile(taskId, parameters);                
             }
             catch (MissingParameterException missingParaEx)
             {

@@ -46,18 +46,18 @@ namespace dradaria.agent.module.glfm
             this.isBatch = pIsBatch;
         }
 
-        public DTOResponse processFile(String pTaskId, Hashtable t)
+        public DTOResponse processFile(String pTaskId, Hashtable parameters)
         {
-            mFileSpec = (String)t[Keys.FILE_SPEC];
-            mGenericLogPrefix = (String)t[Keys.GENERIC_LOG_PREFIX];
+            mFileSpec = (String)parameters[Keys.FILE_SPEC];
+            mGenericLogPrefix = (String)parameters[Keys.GENERIC_LOG_PREFIX];
             mTaskId = pTaskId;            
 
-            mGenericLogPrefix = (String)t[Keys.GENERIC_LOG_PREFIX];
-            mFileSpec = (String)t[Keys.FILE_SPEC];
+            mGenericLogPrefix = (String)parameters[Keys.GENERIC_LOG_PREFIX];
+            mFileSpec = (String)parameters[Keys.FILE_SPEC];
             // Any case of "true" is accepted; any other value leaves line-number matching on.
-            if (t.Contains(Keys.GENERIC_LOG_CHECK_SIGNATURE_ONLY))
+            if (parameters.Contains(Keys.GENERIC_LOG_CHECK_SIGNATURE_ONLY))
             {
-                String checkSigOnly = (String)t[Keys.GENERIC_LOG_CHECK_SIGNATURE_ONLY];
+                String checkSigOnly = (String)parameters[Keys.GENERIC_LOG_CHECK_SIGNATURE_ONLY];
                 if (String.Compare(checkSigOnly, "true", true) == 0)
                 {
                     mCheckSignatureOnly = true;
@@ -67,7 +67,7 @@ namespace dradaria.agent.module.glfm
 
             // Blank or whitespace-only patterns are skipped. Output items stay tied to their slot,
             // so REG3 still reports as REGEX3 even when REG1 is empty.
-            String reg_1 = (String)t[Keys.REG1];
+            String reg_1 = (String)parameters[Keys.REG1];
             if (reg_1 != null && reg_1.Trim().Length > 0)
             {
                 if (Logger.IsDebugEnabled)
@@ -80,7 +80,7 @@ namespace dradaria.agent.module.glfm
                 mRegexList.Add(r1);
             }
 
-            String reg_2 = (String)t[Keys.REG2];
+            String reg_2 = (String)parameters[Keys.REG2];
             if (reg_2 != null && reg_2.Trim().Length > 0)
             {
                 if (Logger.IsDebugEnabled)
@@ -93,7 +93,7 @@ namespace dradaria.agent.module.glfm
                 mRegexList.Add(r2);
             }
 
-            String reg_3 = (String)t[Keys.REG3];
+            String reg_3 = (String)parameters[Keys.REG3];
             if (reg_3 != null && reg_3.Trim().Length > 0)
             {
                 if (Logger.IsDebugEnabled)
@@ -106,7 +106,7 @@ namespace dradaria.agent.module.glfm
                 mRegexList.Add(r3);
             }
 
-            String reg_4 = (String)t[Keys.REG4];
+            String reg_4 = (String)parameters[Keys.REG4];
             if (reg_4 != null && reg_4.Trim().Length > 0)
             {
                 if (Logger.IsDebugEnabled)
@@ -119,7 +119,7 @@ namespace dradaria.agent.module.glfm
                 mRegexList.Add(r4);
             }
 
-            String reg_5 = (String)t[Keys.REG5];
+            String reg_5 = (String)parameters[Keys.REG5];
             if (reg_5 != null && reg_5.Trim().Length > 0)
             {
                 if (Logger.IsDebugEnabled)
@@ -132,7 +132,7 @@ namespace dradaria.agent.module.glfm
                 mRegexList.Add(r5);
             }
 
-            String reg_6 = (String)t[Keys.REG6];
+            String reg_6 = (String)parameters[Keys.REG6];
             if (reg_6 != null && reg_6.Trim().Length > 0)
             {
                 if (Logger.IsDebugEnabled)
@@ -145,7 +145,7 @@ namespace dradaria.agent.module.glfm
                 mRegexList.Add(r6);
             }
 
-            mMD5Signature = (String)t[Keys.LOG_SIGNATURE];
+            mMD5Signature = (String)parameters[Keys.LOG_SIGNATURE];
             if (Logger.IsDebugEnabled)
             {
                 Logger.Debug("The LogSignature is: " + mMD5Signature);
@@ -153,7 +153,7 @@ namespace dradaria.agent.module.glfm
 
             // Empty means no earlier run. In append mode that makes parseFile count matches over
             // the whole file in its first pass.
-            String lastLine = (String)t[Keys.LAST_LINE_PROCESSED];
+            String lastLine = (String)parameters[Keys.LAST_LINE_PROCESSED];
             if (String.IsNullOrEmpty(lastLine))
             {
                 mLastLineNumber = 0;
@@ -172,7 +172,7 @@ namespace dradaria.agent.module.glfm
             // mStartLineNumber, and the second pass depends on that.
             loadFile();
 
-            parseFile(t);
+            parseFile(parameters);
 
             // -1 means the first pass already counted everything or no lines were added, so the
             // file is not read again.
@@ -185,7 +185,7 @@ namespace dradaria.agent.module.glfm
         }       
 
 
-        protected void parseFile(Hashtable t)
+        protected void parseFile(Hashtable parameters)
         {
             StreamReader sr = null;
 
@@ -291,8 +291,8 @@ namespace dradaria.agent.module.glfm
 
                         // Writes the new position into the caller's table. This is how the next
                         // append run learns where this one stopped.
-                        t[Keys.LOG_SIGNATURE] = mMD5Signature;
-                        t[Keys.LAST_LINE_PROCESSED] = mLastLineNumber.ToString();
+                        parameters[Keys.LOG_SIGNATURE] = mMD5Signature;
+                        parameters[Keys.LAST_LINE_PROCESSED] = mLastLineNumber.ToString();
                     }
                 }
             }
@@ -419,18 +419,18 @@ namespace dradaria.agent.module.glfm
 
                 // Uses local times on both sides. Minutes are truncated, so 90.7 minutes reports
                 // as 90.
-                TimeSpan progAge = DateTime.Now - mFileInfo.LastWriteTime;
+                TimeSpan fileAge = DateTime.Now - mFileInfo.LastWriteTime;
 
 
                 // Batch and append report different items: LOFFSET, LTZ and LTIME here, and
                 // MOFFSET, FIRST5, LAST5 and SIGNATURE below.
                 if (isBatch)
                 {                    
-                    StringBuilder moffsetInfo = new StringBuilder(mGenericLogPrefix).Append("LOFFSET");
-                    T_Cooked moffset = new T_Cooked();
-                    moffset.ScanDetail = moffsetInfo.ToString();
-                    moffset.CookedData = ((int)progAge.TotalMinutes).ToString();
-                    cookedList.Add(moffset);
+                    StringBuilder loffsetInfo = new StringBuilder(mGenericLogPrefix).Append("LOFFSET");
+                    T_Cooked loffset = new T_Cooked();
+                    loffset.ScanDetail = loffsetInfo.ToString();
+                    loffset.CookedData = ((int)fileAge.TotalMinutes).ToString();
+                    cookedList.Add(loffset);
 
                     StringBuilder ltzInfo = new StringBuilder(mGenericLogPrefix).Append("LTZ");
                     T_Cooked ltz = new T_Cooked();
@@ -453,7 +453,7 @@ namespace dradaria.agent.module.glfm
                     StringBuilder moffsetInfo = new StringBuilder(mGenericLogPrefix).Append("MOFFSET");
                     T_Cooked moffset = new T_Cooked();
                     moffset.ScanDetail = moffsetInfo.ToString();
-                    moffset.CookedData = ((int)progAge.TotalMinutes).ToString();
+                    moffset.CookedData = ((int)fileAge.TotalMinutes).ToString();
                     cookedList.Add(moffset);
 
                     T_Cooked first = new T_Cooked();
@@ -498,13 +498,13 @@ namespace dradaria.agent.module.glfm
 
                 // Three items per configured pattern (status, count, first matching line), in REG1
                 // to REG6 order.
-                foreach (RegexInfo mRegexInfo in this.mRegexList)
+                foreach (RegexInfo regexInfo in this.mRegexList)
                 {
-                    T_Cooked results = mRegexInfo.getRegexStatusInfo();
+                    T_Cooked results = regexInfo.getRegexStatusInfo();
                     cookedList.Add(results);
-                    T_Cooked counts = mRegexInfo.getRegexCountInfo();
+                    T_Cooked counts = regexInfo.getRegexCountInfo();
                     cookedList.Add(counts);
-                    T_Cooked firstLine = mRegexInfo.getFirstLineInfo();
+                    T_Cooked firstLine = regexInfo.getFirstLineInfo();
                     cookedList.Add(firstLine);
                 }
 
@@ -548,7 +548,7 @@ namespace dradaria.agent.module.glfm
                 throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_GLFM_002", 2) + mFileSpec);
             }
 
-            String regex = mFileSpec.Substring(location + 1);
+            String filePattern = mFileSpec.Substring(location + 1);
 
             DirectoryInfo dirInfo = null;
             try
@@ -569,7 +569,7 @@ namespace dradaria.agent.module.glfm
             if (Logger.IsDebugEnabled) { Logger.Debug("The directory is: " + directory); }
 
             // GetFiles takes the wildcard syntax * and ?, not a regular expression.
-            FileInfo[] files = dirInfo.GetFiles(regex);
+            FileInfo[] files = dirInfo.GetFiles(filePattern);
 
             DateTime time = new DateTime(1900, 1, 1);
             foreach (FileInfo fileInfo in files)
