@@ -52,8 +52,6 @@ namespace dradaria.agent.module.glfm
             mGenericLogPrefix = (String)parameters[Keys.GENERIC_LOG_PREFIX];
             mTaskId = pTaskId;            
 
-            mGenericLogPrefix = (String)parameters[Keys.GENERIC_LOG_PREFIX];
-            mFileSpec = (String)parameters[Keys.FILE_SPEC];
             // Any case of "true" is accepted; any other value leaves line-number matching on.
             if (parameters.Contains(Keys.GENERIC_LOG_CHECK_SIGNATURE_ONLY))
             {
@@ -75,9 +73,7 @@ namespace dradaria.agent.module.glfm
                     Logger.Debug("Reg1 is: " + reg_1);
                 }
 
-                RegexInfo r1 = new RegexInfo(reg_1.Trim(), "REGEX1", "REG1LINE", "REG1COUNT", mGenericLogPrefix);
-                
-                mRegexList.Add(r1);
+                mRegexList.Add(new RegexInfo(reg_1.Trim(), "REGEX1", "REG1LINE", "REG1COUNT", mGenericLogPrefix));
             }
 
             String reg_2 = (String)parameters[Keys.REG2];
@@ -88,9 +84,7 @@ namespace dradaria.agent.module.glfm
                     Logger.Debug("Reg2 is: " + reg_2);
                 }
 
-                RegexInfo r2 = new RegexInfo(reg_2.Trim(), "REGEX2", "REG2LINE", "REG2COUNT", mGenericLogPrefix);
-                
-                mRegexList.Add(r2);
+                mRegexList.Add(new RegexInfo(reg_2.Trim(), "REGEX2", "REG2LINE", "REG2COUNT", mGenericLogPrefix));
             }
 
             String reg_3 = (String)parameters[Keys.REG3];
@@ -101,9 +95,7 @@ namespace dradaria.agent.module.glfm
                     Logger.Debug("Reg3 is: " + reg_3);
                 }
 
-                RegexInfo r3 = new RegexInfo(reg_3.Trim(), "REGEX3", "REG3LINE", "REG3COUNT", mGenericLogPrefix);
-                
-                mRegexList.Add(r3);
+                mRegexList.Add(new RegexInfo(reg_3.Trim(), "REGEX3", "REG3LINE", "REG3COUNT", mGenericLogPrefix));
             }
 
             String reg_4 = (String)parameters[Keys.REG4];
@@ -114,9 +106,7 @@ namespace dradaria.agent.module.glfm
                     Logger.Debug("Reg4 is: " + reg_4);
                 }
 
-                RegexInfo r4 = new RegexInfo(reg_4.Trim(), "REGEX4", "REG4LINE", "REG4COUNT", mGenericLogPrefix);
-                
-                mRegexList.Add(r4);
+                mRegexList.Add(new RegexInfo(reg_4.Trim(), "REGEX4", "REG4LINE", "REG4COUNT", mGenericLogPrefix));
             }
 
             String reg_5 = (String)parameters[Keys.REG5];
@@ -127,9 +117,7 @@ namespace dradaria.agent.module.glfm
                     Logger.Debug("Reg5 is: " + reg_5);
                 }
 
-                RegexInfo r5 = new RegexInfo(reg_5.Trim(), "REGEX5", "REG5LINE", "REG5COUNT", mGenericLogPrefix);
-                
-                mRegexList.Add(r5);
+                mRegexList.Add(new RegexInfo(reg_5.Trim(), "REGEX5", "REG5LINE", "REG5COUNT", mGenericLogPrefix));
             }
 
             String reg_6 = (String)parameters[Keys.REG6];
@@ -140,9 +128,7 @@ namespace dradaria.agent.module.glfm
                     Logger.Debug("Reg6 is: " + reg_6);
                 }
 
-                RegexInfo r6 = new RegexInfo(reg_6.Trim(), "REGEX6", "REG6LINE", "REG6COUNT", mGenericLogPrefix);
-                
-                mRegexList.Add(r6);
+                mRegexList.Add(new RegexInfo(reg_6.Trim(), "REGEX6", "REG6LINE", "REG6COUNT", mGenericLogPrefix));
             }
 
             mMD5Signature = (String)parameters[Keys.LOG_SIGNATURE];
@@ -214,9 +200,7 @@ namespace dradaria.agent.module.glfm
                         // the earliest identical line wins even if lines were inserted above it.
                         if (((mNumOfLinesInFile == mLastLineNumber) && (!mCheckSignatureOnly)) || ((mCheckSignatureOnly) && !(foundTheLine)))
                         {
-                            String checkSum = null;                            
-
-                            checkSum = MD5Helper.encodeString(line);
+                            String checkSum = MD5Helper.encodeString(line);
 
                             if (!mCheckSignatureOnly)
                             {
@@ -393,27 +377,23 @@ namespace dradaria.agent.module.glfm
                 
                 ArrayList cookedList = new ArrayList();
 
-                StringBuilder sizeInfo = new StringBuilder(mGenericLogPrefix).Append("SIZE");
                 T_Cooked size = new T_Cooked();
-                size.ScanDetail = sizeInfo.ToString();
+                size.ScanDetail = new StringBuilder(mGenericLogPrefix).Append("SIZE").ToString();
                 size.CookedData = mFileInfo.Length.ToString();
                 cookedList.Add(size);
 
-                StringBuilder lineCountInfo = new StringBuilder(mGenericLogPrefix).Append("LINECNT");
                 T_Cooked lineCount = new T_Cooked();
-                lineCount.ScanDetail = lineCountInfo.ToString();
+                lineCount.ScanDetail = new StringBuilder(mGenericLogPrefix).Append("LINECNT").ToString();
                 lineCount.CookedData = mNumOfLinesInFile.ToString();
                 cookedList.Add(lineCount);
 
-                StringBuilder ctimeInfo = new StringBuilder(mGenericLogPrefix).Append("CTIME");
                 T_Cooked ctime = new T_Cooked();
-                ctime.ScanDetail = ctimeInfo.ToString();
+                ctime.ScanDetail = new StringBuilder(mGenericLogPrefix).Append("CTIME").ToString();
                 ctime.CookedData = Utility.FormatTimeString(mFileInfo.CreationTime);
                 cookedList.Add(ctime);
 
-                StringBuilder mtimeInfo = new StringBuilder(mGenericLogPrefix).Append("MTIME");
                 T_Cooked mtime = new T_Cooked();
-                mtime.ScanDetail = mtimeInfo.ToString();
+                mtime.ScanDetail = new StringBuilder(mGenericLogPrefix).Append("MTIME").ToString();
                 mtime.CookedData = Utility.FormatTimeString(mFileInfo.LastWriteTime);
                 cookedList.Add(mtime);
 
@@ -426,33 +406,29 @@ namespace dradaria.agent.module.glfm
                 // MOFFSET, FIRST5, LAST5 and SIGNATURE below.
                 if (isBatch)
                 {                    
-                    StringBuilder loffsetInfo = new StringBuilder(mGenericLogPrefix).Append("LOFFSET");
                     T_Cooked loffset = new T_Cooked();
-                    loffset.ScanDetail = loffsetInfo.ToString();
+                    loffset.ScanDetail = new StringBuilder(mGenericLogPrefix).Append("LOFFSET").ToString();
                     loffset.CookedData = ((int)fileAge.TotalMinutes).ToString();
                     cookedList.Add(loffset);
 
-                    StringBuilder ltzInfo = new StringBuilder(mGenericLogPrefix).Append("LTZ");
                     T_Cooked ltz = new T_Cooked();
-                    ltz.ScanDetail = ltzInfo.ToString();
+                    ltz.ScanDetail = new StringBuilder(mGenericLogPrefix).Append("LTZ").ToString();
                     TimeSpan tsFromUtc = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now);
                     // Whole hours only, so an offset of +5:30 reports as 5.
                     ltz.CookedData = ((int)tsFromUtc.TotalHours).ToString();
                     cookedList.Add(ltz);
 
                     DateTime creationTime = mFileInfo.CreationTime.ToUniversalTime();
-                    StringBuilder ltimeInfo = new StringBuilder(mGenericLogPrefix).Append("LTIME");
                     T_Cooked ltime = new T_Cooked();
-                    ltime.ScanDetail = ltimeInfo.ToString();
+                    ltime.ScanDetail = new StringBuilder(mGenericLogPrefix).Append("LTIME").ToString();
                     ltime.CookedData = Utility.FormatTimeString(creationTime);
                     cookedList.Add(ltime);
                 }
 
                 if(!isBatch)
                 {                    
-                    StringBuilder moffsetInfo = new StringBuilder(mGenericLogPrefix).Append("MOFFSET");
                     T_Cooked moffset = new T_Cooked();
-                    moffset.ScanDetail = moffsetInfo.ToString();
+                    moffset.ScanDetail = new StringBuilder(mGenericLogPrefix).Append("MOFFSET").ToString();
                     moffset.CookedData = ((int)fileAge.TotalMinutes).ToString();
                     cookedList.Add(moffset);
 
@@ -500,12 +476,9 @@ namespace dradaria.agent.module.glfm
                 // to REG6 order.
                 foreach (RegexInfo regexInfo in this.mRegexList)
                 {
-                    T_Cooked results = regexInfo.getRegexStatusInfo();
-                    cookedList.Add(results);
-                    T_Cooked counts = regexInfo.getRegexCountInfo();
-                    cookedList.Add(counts);
-                    T_Cooked firstLine = regexInfo.getFirstLineInfo();
-                    cookedList.Add(firstLine);
+                    cookedList.Add(regexInfo.getRegexStatusInfo());
+                    cookedList.Add(regexInfo.getRegexCountInfo());
+                    cookedList.Add(regexInfo.getFirstLineInfo());
                 }
 
                 cookedList.TrimToSize();
